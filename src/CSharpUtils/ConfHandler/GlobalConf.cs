@@ -1,0 +1,219 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.IO;
+using System.Linq;
+using System.Text;
+using CSharpUtils.CSLogger;
+using CSharpUtils.ErrorHandler;
+
+namespace CSharpUtils.ConfHandler
+{
+    public static class GlobalConf
+    {
+        private static readonly Dictionary<string, string> cmdargs_map = new Dictionary<string, string>();
+
+        //hide values of token keys in logs
+        private static string GetLogSafeValue(string key, string value)
+        {
+            if (key != null && key.ToLower().Contains("token"))
+            {
+                return "****";
+            }
+            return value;
+        }
+
+        //initialise config from command line args
+        public static void InitConf(string[] args, ILogger logger = null)
+        {
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i].StartsWith("-"))
+                {
+                    string arg_key = args[i].Replace("-", "");
+                    cmdargs_map.Add(arg_key, args[i + 1]);
+
+                    if (logger != null)
+                    {
+                        logger.Debug(String.Format("key:{0} Value:{1}",arg_key.ToString(),GetLogSafeValue(arg_key, args[i+1])) );
+                    }
+                }
+            }
+        }
+
+        //initialise config from protocol launch args
+        public static void InitConf(string launchapp_args,  ILogger logger = null )
+        {
+            if (launchapp_args.Contains("-LaunchAppArgs"))
+            {
+                launchapp_args = launchapp_args.Replace("-LaunchAppArgs \"zohoassistlaunchv2://", "");
+                if (launchapp_args[launchapp_args.Length-1] == '"'){
+                    launchapp_args = launchapp_args.Remove( launchapp_args.Length-1);
+                }
+
+                var split_args = launchapp_args.Split('&');
+                for(int i=0;i<split_args.Length;i++)
+                {
+                    var key_val = split_args[i].Split('=')[0];
+                    var val = split_args[i].Split('=')[1];
+
+                    //overwrite if key exists, add if not exits
+                    cmdargs_map[key_val] = val;
+
+                    if (logger != null)
+                    {   
+                        logger.Debug(String.Format("key:{0} Value:{1}", key_val.ToString(), GetLogSafeValue(key_val, val)));
+                    }
+                }
+            }
+        }
+
+        //determine how many trailing bytes of the exe hold the injected config
+        public static int GetBytesToRead (string appFullPath, ILogger logger = null)
+        {
+            int bytesToReadVal = 25;
+            try
+            {
+                //byte to string
+                byte[] appNameBytes;
+                using (var fs = new FileStream(appFullPath, FileMode.Open, FileAccess.Read))
+                {
+                     appNameBytes = new byte[fs.Length];
+                    fs.Read(appNameBytes, 0, appNameBytes.Length);
+                }
+
+                byte[] selectedBytes = appNameBytes.Length>25?appNameBytes.Skip(appNameBytes.Length - 25).ToArray(): appNameBytes;
+                var value = Encoding.ASCII.GetString(selectedBytes);
+                var appName_value_arr = value.Split('\n');
+                
+                var appName_value_map = new Dictionary<string, string>();
+                for (int j = 0; j < appName_value_arr.Length; j++)
+                {
+                    if (appName_value_arr[j].Contains(":"))
+                    {
+                        var key = appName_value_arr[j].Split(':')[0];
+                        var val = appName_value_arr[j].Split(':')[1];
+                        if (logger != null)
+                        {
+                            logger.Debug(String.Format("key:{0} value:{1}", key, GetLogSafeValue(key, val)));
+                        }
+                        appName_value_map[key] = val;
+                    }
+                }
+
+                if (appName_value_map.ContainsKey("BytesToRead"))
+                {
+                     bytesToReadVal = Convert.ToInt32(appName_value_map["BytesToRead"]);
+                }
+            }
+            catch (Exception exp)
+            {
+                if (logger != null)
+                {
+                    logger.Fatal(String.Format("Exception occurred msg:{0} - exc:{1} - inn_exc:{2}", exp.Message, exp.ToString(), exp.InnerException != null ? exp.InnerException.ToString() : "NULL"));
+                }
+
+                CErrorHandler.GetErrorCodeHandlerInstance().setErrorCodeAndMsg(CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, exp.GetType().ToString(), exp.Message);
+            }
+            return bytesToReadVal;
+        }
+
+        //read config injected in exe
+        public static bool ReadExeInjectedConf(string appFullPath, ILogger logger = null)
+        {
+            bool IsSuccess = false;
+            try
+            {
+                if (String.IsNullOrEmpty(appFullPath))
+                {
+                    appFullPath = Assembly.GetExecutingAssembly().Location;
+                }
+
+                int bytesToReadVal = GetBytesToRead(appFullPath, logger);
+
+                //byte to string
+                byte[] appNameBytes;
+                using (var fs = new FileStream(appFullPath, FileMode.Open, FileAccess.Read))
+                {
+                    appNameBytes = new byte[fs.Length];
+                    fs.Read(appNameBytes, 0, appNameBytes.Length);
+                }
+
+                byte[] selectedBytes = appNameBytes.Length > bytesToReadVal ? appNameBytes.Skip(appNameBytes.Length - bytesToReadVal) .ToArray(): appNameBytes;
+                var value = Encoding.ASCII.GetString(selectedBytes);
+                var appName_value_arr = value.Split('\n');
+
+                if (logger != null)
+                {
+                    logger.Info(String.Format("bytesToReadVal: {0}",bytesToReadVal ));
+                }
+
+                for (int j = 0; j < appName_value_arr.Length; j++)
+                {
+                    if (appName_value_arr[j].Contains(":"))
+                    {
+                        var key = appName_value_arr[j].Split(':')[0];
+                        var val = appName_value_arr[j].Split(':')[1];
+                        if (logger != null)
+                        {
+                            logger.Info(String.Format("key:{0} value:{1}", key, GetLogSafeValue(key, val)));
+                        }
+                        cmdargs_map[key.ToLower()] = val;
+                        IsSuccess = true;
+                    }
+                }
+
+               
+            }
+            catch (Exception exp)
+            {
+                if (logger != null)
+                {
+                    logger.Fatal(String.Format("Exception occurred msg:{0} - exc:{1} - inn_exc:{2}", exp.Message,exp.ToString(), exp.InnerException != null ? exp.InnerException.ToString() : "NULL"));
+                }
+
+                CErrorHandler.GetErrorCodeHandlerInstance().setErrorCodeAndMsg(CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, exp.GetType().ToString(), exp.Message);
+            }
+            return IsSuccess;
+        }
+
+        //get value for key
+        public static string GetArg(string arg)
+        {
+            string cmd_arg = "";
+            try
+            {
+                cmd_arg = cmdargs_map[arg.ToLower()];
+
+            }
+            catch (Exception e)
+            {   
+                CErrorHandler.GetErrorCodeHandlerInstance().setErrorCodeAndMsg(CErrorHandler.ERRORCODE_TYPE.WIN_ERROR, e.GetType().ToString(), e.Message);
+            }
+            return cmd_arg;
+        }
+
+        //overwrite or set key
+        public static void SetArg(string arg, string value)
+        {
+            cmdargs_map[arg.ToLower()] = value;
+        }
+        
+        public static bool HasArg(string arg)
+        {
+            return cmdargs_map.ContainsKey(arg.ToLower());
+        }
+
+        public static void PrintArgs(ILogger logger = null)
+        {
+            foreach (var kvp in cmdargs_map)
+            {
+                if (logger != null)
+                {
+                    logger.Info(String.Format("Key= {0}, Value = {1}",kvp.Key, GetLogSafeValue(kvp.Key, kvp.Value)));
+                }
+            }
+        }
+
+    }
+}
