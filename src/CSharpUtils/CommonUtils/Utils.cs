@@ -22,7 +22,18 @@ namespace CSharpUtils.CommonUtils
             string sid = "";
             try
             {
-                sid = WindowsIdentity.GetCurrent().User?.Value ?? "";
+                using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                {
+                    try
+                    {
+                        sid = identity.User.Value;
+                    }
+                    catch (NotImplementedException)
+                    {
+                        //Mono gives no SID; its token is the numeric uid, named in the Unix user SID form
+                        sid = "S-1-22-1-" + identity.Token.ToInt64();
+                    }
+                }
             }
             catch (Exception exp)
             {
