@@ -28,6 +28,7 @@ namespace CustomerPlugin
         /// process collides on.
         /// </summary>
         private static Mutex one_app_mutex = null;
+        private static bool one_app_mutex_created = false;
         public static string logFleDirectoryPath = "";
         /// <summary>
         /// Set by ProcessCommandLineArguments and read when choosing how to run the form and
@@ -150,9 +151,8 @@ namespace CustomerPlugin
             bool ret = false;
             try
             {
-                bool created;
-                one_app_mutex = new Mutex(true, "ZACXPluginInstaller", out created);
-                if (!created)
+                one_app_mutex = new Mutex(true, "ZACXPluginInstaller", out one_app_mutex_created);
+                if (!one_app_mutex_created)
                 {
                     MessageBox.Show(Strings.STR3, "Evdeza Assist", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                     ReleaseOneAppMutex();
@@ -173,10 +173,15 @@ namespace CustomerPlugin
             try
             {
                 // WaitOne with a zero timeout does not block. ReleaseMutex is called only when the
-                // wait succeeds, because releasing a mutex the thread does not own throws.
+                // wait succeeds, because releasing a mutex the thread does not own throws. The wait
+                // adds to the ownership taken at creation, so a created mutex is released twice.
                 if (one_app_mutex != null && one_app_mutex.WaitOne(0, false))
                 {
                     one_app_mutex.ReleaseMutex();
+                    if (one_app_mutex_created)
+                    {
+                        one_app_mutex.ReleaseMutex();
+                    }
                 }
             }
             catch (Exception exc)

@@ -163,7 +163,7 @@ namespace CSharpUtils.CSLogger
         {
             string pretext;
             string InstalledDateInFormat = DateTime.Now.ToString(datetimeFormat);
-            string datenTime = DateTime.Now.ToString("hh:mm:ss:ffff");
+            string datenTime = DateTime.Now.ToString("HH:mm:ss:ffff");
             string pid = Process.GetCurrentProcess().Id.ToString();
             switch (level)
             {

@@ -28,10 +28,10 @@ namespace CSharpUtils.ConfHandler
         {
             for (int i = 0; i < args.Length; i++)
             {
-                if (args[i].StartsWith("-"))
+                if (args[i].StartsWith("-") && i + 1 < args.Length)
                 {
-                    string arg_key = args[i].Replace("-", "");
-                    cmdargs_map.Add(arg_key, args[i + 1]);
+                    string arg_key = args[i].TrimStart('-').ToLower();
+                    cmdargs_map[arg_key] = args[i + 1];
 
                     if (logger != null)
                     {
@@ -54,11 +54,15 @@ namespace CSharpUtils.ConfHandler
                 var split_args = launchapp_args.Split('&');
                 for(int i=0;i<split_args.Length;i++)
                 {
-                    var key_val = split_args[i].Split('=')[0];
-                    var val = split_args[i].Split('=')[1];
+                    if (!split_args[i].Contains("="))
+                    {
+                        continue;
+                    }
+                    var key_val = split_args[i].Split(new[] { '=' }, 2)[0];
+                    var val = split_args[i].Split(new[] { '=' }, 2)[1];
 
                     //overwrite if key exists, add if not exits
-                    cmdargs_map[key_val] = val;
+                    cmdargs_map[key_val.ToLower()] = val;
 
                     if (logger != null)
                     {   
@@ -92,7 +96,7 @@ namespace CSharpUtils.ConfHandler
                     if (appName_value_arr[j].Contains(":"))
                     {
                         var key = appName_value_arr[j].Split(':')[0];
-                        var val = appName_value_arr[j].Split(':')[1];
+                        var val = appName_value_arr[j].Split(new[] { ':' }, 2)[1];
                         if (logger != null)
                         {
                             logger.Debug(String.Format("key:{0} value:{1}", key, GetLogSafeValue(key, val)));
@@ -153,7 +157,7 @@ namespace CSharpUtils.ConfHandler
                     if (appName_value_arr[j].Contains(":"))
                     {
                         var key = appName_value_arr[j].Split(':')[0];
-                        var val = appName_value_arr[j].Split(':')[1];
+                        var val = appName_value_arr[j].Split(new[] { ':' }, 2)[1];
                         if (logger != null)
                         {
                             logger.Info(String.Format("key:{0} value:{1}", key, GetLogSafeValue(key, val)));

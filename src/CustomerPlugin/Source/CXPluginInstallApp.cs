@@ -167,10 +167,9 @@ namespace CustomerPlugin.Source
 
             try
             {
-                // Both writes run in order, and the value returned is the one from
-                // UpdateUninstallDetailsInRegistry, which the next line assigns.
+                // Both writes run in order, and the step succeeds only if both of them do.
                 resStatus = UpdateCxpDetailsInRegistry(CXPluginConf.GetCxpToken(), CXPluginConf.GetDc());
-                resStatus = UpdateUninstallDetailsInRegistry();
+                resStatus = UpdateUninstallDetailsInRegistry() && resStatus;
                 log?.Trace($"Update Cxp details & Uninstall details in registry - res: {resStatus}");
             }
             catch (Exception ex)
