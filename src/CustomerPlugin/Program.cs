@@ -88,7 +88,7 @@ namespace CustomerPlugin
                     }
                 }
 
-                log?.Info($"[{CErrorHandler.GetErrorCodeHandlerInstance().GetType().ToString()}] ({CErrorHandler.GetErrorCodeHandlerInstance().GetErrorClass().ToString()}): {CErrorHandler.GetErrorCodeHandlerInstance().GetErrorMsg()} - error:{CErrorHandler.GetErrorCodeHandlerInstance().GetErrorCode().ToString()}");
+                log?.Info($"[{CErrorHandler.GetErrorCodeHandlerInstance().GetType().ToString()}] ({CErrorHandler.GetErrorCodeHandlerInstance().GetErrorClass()}): {CErrorHandler.GetErrorCodeHandlerInstance().GetErrorMsg()} - error:{CErrorHandler.GetErrorCodeHandlerInstance().GetErrorCode().ToString()}");
                 // The success window is opened with ShowDialog, which blocks, so the mutex is
                 // released only after the user dismisses it.
                 ShowStatusMsgAfterInstallation(CErrorHandler.GetErrorCodeHandlerInstance().GetErrorCode(), CErrorHandler.GetErrorCodeHandlerInstance().GetErrorMsg());

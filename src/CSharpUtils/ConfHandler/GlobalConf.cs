@@ -35,7 +35,7 @@ namespace CSharpUtils.ConfHandler
 
                     if (logger != null)
                     {
-                        logger.Debug(String.Format("key:{0} Value:{1}",arg_key.ToString(),GetLogSafeValue(arg_key, args[i+1])) );
+                        logger.Debug(String.Format("key:{0} Value:{1}",arg_key,GetLogSafeValue(arg_key, args[i+1])) );
                     }
                 }
             }
@@ -66,7 +66,7 @@ namespace CSharpUtils.ConfHandler
 
                     if (logger != null)
                     {   
-                        logger.Debug(String.Format("key:{0} Value:{1}", key_val.ToString(), GetLogSafeValue(key_val, val)));
+                        logger.Debug(String.Format("key:{0} Value:{1}", key_val, GetLogSafeValue(key_val, val)));
                     }
                 }
             }

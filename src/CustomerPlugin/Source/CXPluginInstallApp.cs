@@ -187,7 +187,7 @@ namespace CustomerPlugin.Source
             {
                 // Bitwise-ORs HKU with the two DoNotCheck flags into a single HKMODE value; every
                 // HKU access in this class builds the same combination.
-                var rootKey = (HKMODE)((int)HKMODE.HKU | (int)HKMODE.DoNotCheckOsBitForDefault | (int)HKMODE.DoNotCheckCurrentProcessBitForDefault);
+                var rootKey = HKMODE.HKU | HKMODE.DoNotCheckOsBitForDefault | HKMODE.DoNotCheckCurrentProcessBitForDefault;
                 // Reads the Desktop value from the user's own Shell Folders key, e.g.
                 // <SID>\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders.
                 string path = Utils.GetCurrentSID(log) + @"\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders";
@@ -218,7 +218,7 @@ namespace CustomerPlugin.Source
 
             try
             {
-                var rootKey = (HKMODE)((int)HKMODE.HKU | (int)HKMODE.DoNotCheckOsBitForDefault | (int)HKMODE.DoNotCheckCurrentProcessBitForDefault);
+                var rootKey = HKMODE.HKU | HKMODE.DoNotCheckOsBitForDefault | HKMODE.DoNotCheckCurrentProcessBitForDefault;
                 // Appends Globals.CXP_UNINSTALL_EXE to the SID to form the per-user uninstall key
                 // that the values below are written into.
                 string keyPathHkcrUtility = Utils.GetCurrentSID(log) + @"\" + Globals.CXP_UNINSTALL_EXE;
@@ -272,8 +272,8 @@ namespace CustomerPlugin.Source
             string basePath = Utils.GetCurrentSID(log) + @"\";
             try
             {
-                var rootKey = (HKMODE)((int)HKMODE.HKU | (int)HKMODE.DoNotCheckOsBitForDefault | (int)HKMODE.DoNotCheckCurrentProcessBitForDefault);
-                string keyPathHkcuCx = basePath + @"" + Globals.CXP_INFO_EXE;
+                var rootKey = HKMODE.HKU | HKMODE.DoNotCheckOsBitForDefault | HKMODE.DoNotCheckCurrentProcessBitForDefault;
+                string keyPathHkcuCx = basePath + Globals.CXP_INFO_EXE;
                 bool isPathExist = CRegUtils.RegCheckPathExists(rootKey, keyPathHkcuCx, log);
                 if (!isPathExist)
                 {
@@ -289,11 +289,11 @@ namespace CustomerPlugin.Source
                     // and do not change resStatus.
                     if (!string.IsNullOrEmpty(cxp_token))
                     {
-                        _ = CRegUtils.RegCreateKey(rootKey, basePath + @"" + Globals.CXP_INFO_EXE, Globals.CXP_TOKEN, cxp_token, log);
+                        _ = CRegUtils.RegCreateKey(rootKey, basePath + Globals.CXP_INFO_EXE, Globals.CXP_TOKEN, cxp_token, log);
                     }
                     if (!string.IsNullOrEmpty(dc))
                     {
-                        _ = CRegUtils.RegCreateKey(rootKey, basePath + @"" + Globals.CXP_INFO_EXE, Globals.DC, dc, log);
+                        _ = CRegUtils.RegCreateKey(rootKey, basePath + Globals.CXP_INFO_EXE, Globals.DC, dc, log);
                     }
                 }
             }
@@ -359,7 +359,7 @@ namespace CustomerPlugin.Source
             bool status = true;
             try
             {
-                var rootKey = (HKMODE)((int)HKMODE.HKU | (int)HKMODE.DoNotCheckOsBitForDefault | (int)HKMODE.DoNotCheckCurrentProcessBitForDefault);
+                var rootKey = HKMODE.HKU | HKMODE.DoNotCheckOsBitForDefault | HKMODE.DoNotCheckCurrentProcessBitForDefault;
                 string path = Utils.GetCurrentSID(log) + @"\Software\Microsoft\Windows\CurrentVersion\Uninstall\Evdeza Assist Customer Plugin";
                 // Removes the older uninstall key and its subkeys; its name lacks the " - "
                 // separator used by UpdateUninstallDetailsInRegistry, and the result is not
