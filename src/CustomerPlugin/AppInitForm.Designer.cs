@@ -16,19 +16,19 @@ namespace CustomerPlugin
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(AppInitForm));
-            this.StatusLable = new System.Windows.Forms.Label();
+            this.StatusLabel = new System.Windows.Forms.Label();
             this.SetupProgressBar = new System.Windows.Forms.ProgressBar();
             this.SuspendLayout();
             // 
-            // StatusLable
+            // StatusLabel
             // 
-            this.StatusLable.AutoSize = true;
-            this.StatusLable.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.StatusLable.Location = new System.Drawing.Point(23, 25);
-            this.StatusLable.Name = "StatusLable";
-            this.StatusLable.Size = new System.Drawing.Size(252, 18);
-            this.StatusLable.TabIndex = 0;
-            this.StatusLable.Text = "Setup is being installed. Please wait...";
+            this.StatusLabel.AutoSize = true;
+            this.StatusLabel.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F, System.Drawing.FontStyle.Regular, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.StatusLabel.Location = new System.Drawing.Point(23, 25);
+            this.StatusLabel.Name = "StatusLabel";
+            this.StatusLabel.Size = new System.Drawing.Size(252, 18);
+            this.StatusLabel.TabIndex = 0;
+            this.StatusLabel.Text = "Setup is being installed. Please wait...";
             // 
             // SetupProgressBar
             // 
@@ -43,7 +43,7 @@ namespace CustomerPlugin
             this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
             this.ClientSize = new System.Drawing.Size(547, 138);
             this.Controls.Add(this.SetupProgressBar);
-            this.Controls.Add(this.StatusLable);
+            this.Controls.Add(this.StatusLabel);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
             this.HelpButton = true;
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
@@ -57,7 +57,7 @@ namespace CustomerPlugin
             this.PerformLayout();
         }
 
-        private System.Windows.Forms.Label StatusLable;
+        private System.Windows.Forms.Label StatusLabel;
         private System.Windows.Forms.ProgressBar SetupProgressBar;
     }
 }

@@ -213,7 +213,7 @@ namespace CustomerPlugin
         {
             try
             {
-                StatusLable.Text = e.UserState.ToString();
+                StatusLabel.Text = e.UserState.ToString();
                 SetupProgressBar.Value = e.ProgressPercentage;
             }
             catch (Exception exc)
@@ -239,7 +239,7 @@ namespace CustomerPlugin
                 }
                 else
                 {
-                    StatusLable.Text = "Installed successfully.";
+                    StatusLabel.Text = "Installed successfully.";
                     SetupProgressBar.Value = 100;
                 }
 

@@ -29,7 +29,7 @@ namespace CustomerPlugin
         /// </summary>
         private static Mutex one_app_mutex = null;
         private static bool one_app_mutex_created = false;
-        public static string logFleDirectoryPath = "";
+        public static string logFileDirectoryPath = "";
         /// <summary>
         /// Set by ProcessCommandLineArguments and read when choosing how to run the form and
         /// whether to show the final dialogs.
@@ -131,8 +131,8 @@ namespace CustomerPlugin
                 // Logs go to a fixed subfolder of the local application data folder. A failure
                 // here is recorded in CErrorHandler and can later be reported as an installation
                 // failure.
-                logFleDirectoryPath = System.IO.Path.Combine(Utils.GetLocalAppDataPath(log), @"EvdezaMeeting\log");
-                log?.SetFileName("CXPluginExeInstaller", Program.logFleDirectoryPath, true);
+                logFileDirectoryPath = System.IO.Path.Combine(Utils.GetLocalAppDataPath(log), @"EvdezaMeeting\log");
+                log?.SetFileName("CXPluginExeInstaller", Program.logFileDirectoryPath, true);
             }
             catch (Exception exc)
             {

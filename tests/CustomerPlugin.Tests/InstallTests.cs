@@ -50,7 +50,7 @@ namespace CustomerPlugin.Tests
             {
                 var form = new AppInitForm(new RecordingLogger());
                 var worker = (BackgroundWorker)typeof(AppInitForm).GetField("install_bgworker", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
-                var label = (Label)typeof(AppInitForm).GetField("StatusLable", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
+                var label = (Label)typeof(AppInitForm).GetField("StatusLabel", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
                 var bar = (ProgressBar)typeof(AppInitForm).GetField("SetupProgressBar", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form);
                 worker.ProgressChanged += (s, e) => steps.Add($"{bar.Value} {label.Text}");
                 form.FormClosed += (s, e) => status = $"{bar.Value} {label.Text}";

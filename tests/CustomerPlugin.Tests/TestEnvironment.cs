@@ -21,7 +21,7 @@ namespace CustomerPlugin.Tests
     public class RecordingLogger : ILogger
     {
         public readonly List<string> Lines = new List<string>();
-        public void SetFileName(string Filename, string logFleDirectoryPath, bool append = true) { }
+        public void SetFileName(string Filename, string logFileDirectoryPath, bool append = true) { }
         public void Debug(string text, string methodName = "", int LineNumber = 0) => Add(text);
         public void Error(string text, string methodName = "", int LineNumber = 0) => Add(text);
         public void Fatal(string text, string methodName = "", int LineNumber = 0) => Add(text);

@@ -5,7 +5,7 @@ namespace CSharpUtils.CSLogger
     //logging contract implemented by Logger
     public interface ILogger
     {
-        void SetFileName(string Filename, string logFleDirectoryPath, bool append = true);
+        void SetFileName(string Filename, string logFileDirectoryPath, bool append = true);
         void Debug(string text, [CallerMemberName] string methodName = "", [CallerLineNumber] int LineNumber = 0);
         void Error(string text, [CallerMemberName] string methodName = "", [CallerLineNumber] int LineNumber = 0);
         void Fatal(string text, [CallerMemberName] string methodName = "", [CallerLineNumber] int LineNumber = 0);

@@ -33,20 +33,20 @@ namespace CSharpUtils.CSLogger
 
         private Dictionary<string, string> GlobalDiagnosticsContext;
 
-        public string log_fle_path
+        public string log_file_path
         {
             get;
             set;
         }
 
-        public void SetFileName(string Filename, string logFleDirectoryPath, bool append = true)
+        public void SetFileName(string Filename, string logFileDirectoryPath, bool append = true)
         {
             InitGlobalparamsForLog();
-            this.log_fle_path = logFleDirectoryPath + "\\" + Filename + FILE_EXT;
-            Directory.CreateDirectory(logFleDirectoryPath);
-            string app_msg = this.log_fle_path + " is created.";
+            this.log_file_path = logFileDirectoryPath + "\\" + Filename + FILE_EXT;
+            Directory.CreateDirectory(logFileDirectoryPath);
+            string app_msg = this.log_file_path + " is created.";
 
-            if (!File.Exists(this.log_fle_path))
+            if (!File.Exists(this.log_file_path))
             {
                 append = false;
             }
@@ -85,9 +85,9 @@ namespace CSharpUtils.CSLogger
                 { "ProcessFullpath", Process.GetCurrentProcess().MainModule.FileName }
             };
 
-            OperatingSystem currnetOS = System.Environment.OSVersion;
+            OperatingSystem currentOS = System.Environment.OSVersion;
             var OSName = new ComputerInfo().OSFullName;
-            string osInfo = String.Format("Version:{0} - Name: {1} ", currnetOS.VersionString, OSName);
+            string osInfo = String.Format("Version:{0} - Name: {1} ", currentOS.VersionString, OSName);
             GlobalDiagnosticsContext.Add("OsName", osInfo);
 
             DateTime assemblyCreationTime = File.GetCreationTime(Assembly.GetExecutingAssembly().Location);
@@ -145,7 +145,7 @@ namespace CSharpUtils.CSLogger
                 lock (fileLock)
                 {
                     //creates the log file if it doesnt exist
-                    using (StreamWriter write_data = new StreamWriter(this.log_fle_path, append, Encoding.UTF8))
+                    using (StreamWriter write_data = new StreamWriter(this.log_file_path, append, Encoding.UTF8))
                     {
                         write_data.WriteLine(text);
                     }
