@@ -162,31 +162,31 @@ namespace CSharpUtils.CSLogger
         private void WriteFormattedLog(LogLevel level, string text)
         {
             string pretext;
-            string InstalledDateInFormat = DateTime.Now.ToString(datetimeFormat);
-            string datenTime = DateTime.Now.ToString("HH:mm:ss:ffff");
+            string dateInFormat = DateTime.Now.ToString(datetimeFormat);
+            string timeInFormat = DateTime.Now.ToString("HH:mm:ss:ffff");
             string pid = Process.GetCurrentProcess().Id.ToString();
             switch (level)
             {
                 case LogLevel.TRACE:
-                    pretext = pid + " " + InstalledDateInFormat + " " + datenTime + " [TRACE]" + "\t";
+                    pretext = pid + " " + dateInFormat + " " + timeInFormat + " [TRACE]" + "\t";
                     break;
                 case LogLevel.INFO:
-                    pretext = pid + " " + InstalledDateInFormat + " " + datenTime + " [INFO]" + "\t";
+                    pretext = pid + " " + dateInFormat + " " + timeInFormat + " [INFO]" + "\t";
                     break;
                 case LogLevel.DEBUG:
-                    pretext = pid + " " + InstalledDateInFormat + " " + datenTime + " [DEBUG]" + "\t";
+                    pretext = pid + " " + dateInFormat + " " + timeInFormat + " [DEBUG]" + "\t";
                     break;
                 case LogLevel.WARNING:
-                    pretext = pid + " " + InstalledDateInFormat + " " + datenTime + " [WARNING]";
+                    pretext = pid + " " + dateInFormat + " " + timeInFormat + " [WARNING]";
                     break;
                 case LogLevel.ERROR:
-                    pretext = pid + " " + InstalledDateInFormat + " " + datenTime + " [ERROR]" + "\t";
+                    pretext = pid + " " + dateInFormat + " " + timeInFormat + " [ERROR]" + "\t";
                     break;
                 case LogLevel.FATAL:
-                    pretext = pid + " " + InstalledDateInFormat + " " + datenTime + " [FATAL]" + "\t";
+                    pretext = pid + " " + dateInFormat + " " + timeInFormat + " [FATAL]" + "\t";
                     break;
                 default:
-                    pretext = InstalledDateInFormat + " " + datenTime;
+                    pretext = dateInFormat + " " + timeInFormat;
                     break;
             }
             //Writing to the File

@@ -79,35 +79,35 @@ namespace CSharpUtils.ConfHandler
             try
             {
                 //byte to string
-                byte[] appNameBytes;
+                byte[] exeBytes;
                 using (var fs = new FileStream(appFullPath, FileMode.Open, FileAccess.Read))
                 {
-                     appNameBytes = new byte[fs.Length];
-                    fs.Read(appNameBytes, 0, appNameBytes.Length);
+                     exeBytes = new byte[fs.Length];
+                    fs.Read(exeBytes, 0, exeBytes.Length);
                 }
 
-                byte[] selectedBytes = appNameBytes.Length>25?appNameBytes.Skip(appNameBytes.Length - 25).ToArray(): appNameBytes;
+                byte[] selectedBytes = exeBytes.Length>25?exeBytes.Skip(exeBytes.Length - 25).ToArray(): exeBytes;
                 var value = Encoding.ASCII.GetString(selectedBytes);
-                var appName_value_arr = value.Split('\n');
+                var conf_line_arr = value.Split('\n');
                 
-                var appName_value_map = new Dictionary<string, string>();
-                for (int j = 0; j < appName_value_arr.Length; j++)
+                var conf_value_map = new Dictionary<string, string>();
+                for (int j = 0; j < conf_line_arr.Length; j++)
                 {
-                    if (appName_value_arr[j].Contains(":"))
+                    if (conf_line_arr[j].Contains(":"))
                     {
-                        var key = appName_value_arr[j].Split(':')[0];
-                        var val = appName_value_arr[j].Split(new[] { ':' }, 2)[1];
+                        var key = conf_line_arr[j].Split(':')[0];
+                        var val = conf_line_arr[j].Split(new[] { ':' }, 2)[1];
                         if (logger != null)
                         {
                             logger.Debug(String.Format("key:{0} value:{1}", key, GetLogSafeValue(key, val)));
                         }
-                        appName_value_map[key] = val;
+                        conf_value_map[key] = val;
                     }
                 }
 
-                if (appName_value_map.ContainsKey("BytesToRead"))
+                if (conf_value_map.ContainsKey("BytesToRead"))
                 {
-                     bytesToReadVal = Convert.ToInt32(appName_value_map["BytesToRead"]);
+                     bytesToReadVal = Convert.ToInt32(conf_value_map["BytesToRead"]);
                 }
             }
             catch (Exception exp)
@@ -136,28 +136,28 @@ namespace CSharpUtils.ConfHandler
                 int bytesToReadVal = GetBytesToRead(appFullPath, logger);
 
                 //byte to string
-                byte[] appNameBytes;
+                byte[] exeBytes;
                 using (var fs = new FileStream(appFullPath, FileMode.Open, FileAccess.Read))
                 {
-                    appNameBytes = new byte[fs.Length];
-                    fs.Read(appNameBytes, 0, appNameBytes.Length);
+                    exeBytes = new byte[fs.Length];
+                    fs.Read(exeBytes, 0, exeBytes.Length);
                 }
 
-                byte[] selectedBytes = appNameBytes.Length > bytesToReadVal ? appNameBytes.Skip(appNameBytes.Length - bytesToReadVal) .ToArray(): appNameBytes;
+                byte[] selectedBytes = exeBytes.Length > bytesToReadVal ? exeBytes.Skip(exeBytes.Length - bytesToReadVal) .ToArray(): exeBytes;
                 var value = Encoding.ASCII.GetString(selectedBytes);
-                var appName_value_arr = value.Split('\n');
+                var conf_line_arr = value.Split('\n');
 
                 if (logger != null)
                 {
                     logger.Info(String.Format("bytesToReadVal: {0}",bytesToReadVal ));
                 }
 
-                for (int j = 0; j < appName_value_arr.Length; j++)
+                for (int j = 0; j < conf_line_arr.Length; j++)
                 {
-                    if (appName_value_arr[j].Contains(":"))
+                    if (conf_line_arr[j].Contains(":"))
                     {
-                        var key = appName_value_arr[j].Split(':')[0];
-                        var val = appName_value_arr[j].Split(new[] { ':' }, 2)[1];
+                        var key = conf_line_arr[j].Split(':')[0];
+                        var val = conf_line_arr[j].Split(new[] { ':' }, 2)[1];
                         if (logger != null)
                         {
                             logger.Info(String.Format("key:{0} value:{1}", key, GetLogSafeValue(key, val)));

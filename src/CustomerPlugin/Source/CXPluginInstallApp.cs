@@ -192,18 +192,18 @@ namespace CustomerPlugin.Source
                 // <SID>\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders.
                 string path = Utils.GetCurrentSID(log) + @"\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders";
                 string keyName = "Desktop";
-                string pinnedPath = CRegUtils.RegReadKey(rootKey, path, keyName, log);
+                string desktopPath = CRegUtils.RegReadKey(rootKey, path, keyName, log);
                 // A missing or empty value falls back to the desktop folder that .NET reports for
                 // the running process's user.
-                if (string.IsNullOrEmpty(pinnedPath))
+                if (string.IsNullOrEmpty(desktopPath))
                 {
-                    pinnedPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                    desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 }
 
                 // Names the shortcut Globals.CUSTOMER_PLUGIN_SHORTCUT and points it at
                 // Globals.CX_PLUGIN_EXE_NAME inside configPath, so the exe is expected there when
                 // the shortcut is used.
-                status = AdminUtils.CreateShortcut(Globals.CUSTOMER_PLUGIN_SHORTCUT, pinnedPath, configPath, Globals.CX_PLUGIN_EXE_NAME, false, log);
+                status = AdminUtils.CreateShortcut(Globals.CUSTOMER_PLUGIN_SHORTCUT, desktopPath, configPath, Globals.CX_PLUGIN_EXE_NAME, false, log);
             }
             catch (Exception ex)
             {
@@ -221,8 +221,8 @@ namespace CustomerPlugin.Source
                 var rootKey = HKMODE.HKU | HKMODE.DoNotCheckOsBitForDefault | HKMODE.DoNotCheckCurrentProcessBitForDefault;
                 // Appends Globals.CXP_UNINSTALL_EXE to the SID to form the per-user uninstall key
                 // that the values below are written into.
-                string keyPathHkcrUtility = Utils.GetCurrentSID(log) + @"\" + Globals.CXP_UNINSTALL_EXE;
-                bool isPathExist = CRegUtils.RegCheckPathExists(HKMODE.HKU, keyPathHkcrUtility, log);
+                string keyPathUninstall = Utils.GetCurrentSID(log) + @"\" + Globals.CXP_UNINSTALL_EXE;
+                bool isPathExist = CRegUtils.RegCheckPathExists(HKMODE.HKU, keyPathUninstall, log);
 
                 // Creates the display-named subkey under the user's Uninstall key only when the
                 // entry is missing; if that creation fails, none of the values below are written.
@@ -234,25 +234,25 @@ namespace CustomerPlugin.Source
                 {
                     // The non-short-circuit & runs every write even after one fails, while
                     // resStatus ends true only if all of them succeeded.
-                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathHkcrUtility, "DisplayIcon", Path.Combine(configPath, Globals.CX_PLUGIN_EXE_NAME), log);
-                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathHkcrUtility, "DisplayName", "Evdeza Assist - Customer Plugin", log);
+                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathUninstall, "DisplayIcon", Path.Combine(configPath, Globals.CX_PLUGIN_EXE_NAME), log);
+                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathUninstall, "DisplayName", "Evdeza Assist - Customer Plugin", log);
                     // Uses this executing assembly's version, so the entry shows the installer's
                     // version rather than the downloaded package's.
-                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathHkcrUtility, "DisplayVersion", Assembly.GetExecutingAssembly().GetName().Version.ToString(), log);
-                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathHkcrUtility, "HelpLink", "https://www.evdeza.com/assist/help/overview.html", log);
-                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathHkcrUtility, "InstallLocation", configPath, log);
+                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathUninstall, "DisplayVersion", Assembly.GetExecutingAssembly().GetName().Version.ToString(), log);
+                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathUninstall, "HelpLink", "https://www.evdeza.com/assist/help/overview.html", log);
+                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathUninstall, "InstallLocation", configPath, log);
                     // Stored as DWORD 1, which makes the Windows uninstall list offer removal but
                     // no Modify option.
-                    resStatus = resStatus & CRegUtils.RegCreateDwordKey(rootKey, keyPathHkcrUtility, "NoModify", 1, log);
-                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathHkcrUtility, "Publisher", "Evdeza Corp", log);
-                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathHkcrUtility, "Shortcut", Globals.CUSTOMER_PLUGIN_SHORTCUT, log);
+                    resStatus = resStatus & CRegUtils.RegCreateDwordKey(rootKey, keyPathUninstall, "NoModify", 1, log);
+                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathUninstall, "Publisher", "Evdeza Corp", log);
+                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathUninstall, "Shortcut", Globals.CUSTOMER_PLUGIN_SHORTCUT, log);
 
                     //InstallerType is required for 'Clean Zombie Process' logic
                     //Always will be EXE
                     string uninstallStr = configPath + @"\CustomerPluginApp.exe -app_type Uninstall -installer_type EXE";
                     // The value is configPath and the exe name joined by plain concatenation,
                     // followed by the uninstall arguments.
-                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathHkcrUtility, "UnInstallString", uninstallStr, log);
+                    resStatus = resStatus & CRegUtils.RegCreateKey(rootKey, keyPathUninstall, "UnInstallString", uninstallStr, log);
                 }
             }
             catch (Exception ex)
@@ -370,14 +370,14 @@ namespace CustomerPlugin.Source
                 // where the old shortcut was placed.
                 path = Utils.GetCurrentSID(log) + @"\Software\Microsoft\Windows\CurrentVersion\Explorer\Shell Folders";
                 string keyName = "Desktop";
-                string pinnedPath = CRegUtils.RegReadKey(rootKey, path, keyName, log);
-                if (string.IsNullOrEmpty(pinnedPath))
+                string desktopPath = CRegUtils.RegReadKey(rootKey, path, keyName, log);
+                if (string.IsNullOrEmpty(desktopPath))
                 {
-                    pinnedPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+                    desktopPath = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                 }
                 // Deletes the shortcut under its earlier name in that folder; the result is
                 // discarded.
-                _ = Utils.DeleteFiles(Path.Combine(pinnedPath, "Evdeza Assist - Evdeza Assist Customer Plugin"), log);
+                _ = Utils.DeleteFiles(Path.Combine(desktopPath, "Evdeza Assist - Evdeza Assist Customer Plugin"), log);
             }
             catch (Exception ex)
             {
